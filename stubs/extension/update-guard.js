@@ -1,0 +1,1 @@
+console.log('update-guard.js');
