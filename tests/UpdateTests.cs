@@ -102,7 +102,11 @@ public sealed class UpdateTests : IDisposable {
         Install(Publish(Files("1.0.0")));
         AssertRefused<InvalidDataException>(Publish(Files("2.0.0"), feed => feed["sha256"] = UpdateEngine.Sha(new byte[1])));
         AssertRefused<InvalidDataException>(Publish(Files("2.0.0"), feed => ((Dictionary<string, string>)feed["files"])["reader.js"] = UpdateEngine.Sha(new byte[1])));
-        foreach (var entry in new[] {"extra.js", "../x.js", "youmi-binding.json"}) AssertRefused<InvalidDataException>(Publish(Files("2.0.0"), null, entry));
+        AssertRefused<InvalidDataException>(Publish(Files("2.0.0"), null, "extra.js"));
+        foreach (var entry in new[] {"../x.js", "youmi-binding.json"}) {
+            var files = Files("2.0.0"); files[entry] = "{}";
+            AssertRefused<InvalidDataException>(Publish(files));
+        }
     }
 
     [Fact]
