@@ -21,7 +21,7 @@ public sealed class UpdateResult {
 public sealed class UpdateEngine {
     public const string Origin = "https://updates.example";
     public const string AssetPath = "/dt-workbench-ASSET_TOKEN_PLACEHOLDER/assets/";
-    public const string FeedUrl = "https://updates.example/dt-workbench-ASSET_TOKEN_PLACEHOLDER/assets/huitun-ai-library-update.json";
+    public const string FeedUrl = Origin + AssetPath + "huitun-ai-library-update.json";
     public const string HelperVersion = "1.0.6";
     private static readonly string[] RequiredFiles = new string[] {"manifest.json", "background.js", "collector.js", "reader.js", "workbench.js", "auto-update.js", "update-guard.js", "update-version.json"};
     public readonly string Root;
@@ -60,14 +60,14 @@ public sealed class UpdateEngine {
         return uri;
     }
     private static byte[] Download(Uri uri) {
-        UpdateEngine.CompanyUri(uri.AbsoluteUri);
+        CompanyUri(uri.AbsoluteUri);
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
         request.AllowAutoRedirect = false;
         request.Timeout = 20000;
         request.ReadWriteTimeout = 20000;
         request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-        request.UserAgent = "SampleCo-Updater/1.0.6";
+        request.UserAgent = "SampleCo-Updater/" + HelperVersion;
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
             if (response.StatusCode != HttpStatusCode.OK) throw new IOException("更新服务器返回 " + (int)response.StatusCode);
             using (Stream input = response.GetResponseStream()) using (MemoryStream output = new MemoryStream()) {
@@ -201,7 +201,7 @@ public sealed class UpdateEngine {
         if (files.Count < 6 || files.Count > 64) throw new InvalidDataException("文件清单数量异常");
         foreach (var item in files) { ValidateFileName(item.Key); if (!Regex.IsMatch(Convert.ToString(item.Value), @"^[0-9a-f]{64}$")) throw new InvalidDataException("文件摘要无效"); }
         foreach (var item in files) NoLinks(Child(ExtensionDir, item.Key));
-        foreach (string required in new[] {"manifest.json", "background.js", "collector.js", "reader.js", "workbench.js", "auto-update.js", "update-guard.js", "update-version.json"}) if (!files.ContainsKey(required)) throw new InvalidDataException("更新包缺少必要文件：" + required);
+        foreach (string required in RequiredFiles) if (!files.ContainsKey(required)) throw new InvalidDataException("更新包缺少必要文件：" + required);
         if (ParseVersion(latest) == ParseVersion(installed) && files.All(delegate(KeyValuePair<string, object> pair) {
             var path = Child(ExtensionDir, pair.Key);
             return File.Exists(path) && Sha(File.ReadAllBytes(path)) == Convert.ToString(pair.Value);
