@@ -189,7 +189,7 @@ public sealed class UpdateEngine {
     public UpdateResult CheckOnce() {
         NoLinks(Root); NoLinks(ExtensionDir); NoLinks(Path.Combine(Root, "staging")); NoLinks(Path.Combine(Root, "backups"));
         Directory.CreateDirectory(Root);
-        using (var mutex = new FileStream(Path.Combine(Root, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+        using (var lockFile = new FileStream(Path.Combine(Root, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
         byte[] feedBytes = fetch(CompanyUri(FeedUrl));
         if (feedBytes.Length > 256 * 1024) throw new InvalidDataException("版本信息过大");
         var feed = json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(feedBytes));
@@ -238,9 +238,9 @@ public sealed class UpdateEngine {
         foreach (string oldPath in Directory.GetFiles(ExtensionDir)) { if (string.Equals(Path.GetFileName(oldPath), "youmi-binding.json", StringComparison.OrdinalIgnoreCase)) continue; string name = ValidateFileName(Path.GetFileName(oldPath)); backupBytes[name] = File.ReadAllBytes(oldPath); File.WriteAllBytes(Child(backup, name), backupBytes[name]); }
         var committed = new List<string>();
         try {
-            foreach (string cmd in seen.Where(delegate(string n) { return n != "manifest.json" && n != "update-version.json"; }).OrderBy(delegate(string n) { return n; }).Concat(new[] {"manifest.json", "update-version.json"})) {
-                if (BeforeCommitFile != null) BeforeCommitFile(cmd);
-                AtomicWrite(Child(ExtensionDir, cmd), File.ReadAllBytes(Child(stage, cmd))); committed.Add(cmd);
+            foreach (string name in seen.Where(delegate(string n) { return n != "manifest.json" && n != "update-version.json"; }).OrderBy(delegate(string n) { return n; }).Concat(new[] {"manifest.json", "update-version.json"})) {
+                if (BeforeCommitFile != null) BeforeCommitFile(name);
+                AtomicWrite(Child(ExtensionDir, name), File.ReadAllBytes(Child(stage, name))); committed.Add(name);
             }
         } catch { foreach (string name in committed.AsEnumerable().Reverse()) { byte[] old; if (backupBytes.TryGetValue(name, out old)) AtomicWrite(Child(ExtensionDir, name), old); else { string oldPath = Child(ExtensionDir, name); if (File.Exists(oldPath)) File.Delete(oldPath); } } throw; }
         RecordVerifiedFiles(latest, files, backup);

@@ -46,15 +46,15 @@ internal static class Program {
     public static bool WatchIsRunning() {
         try {
             using (Mutex existing = Mutex.OpenExisting(@"Local\BrimeNoWhaleUpdater-" + Environment.UserName)) {
-                bool ownsNextCheck = false;
+                bool acquired = false;
                 try {
-                    ownsNextCheck = existing.WaitOne(0);
-                    return !ownsNextCheck;
+                    acquired = existing.WaitOne(0);
+                    return !acquired;
                 } catch (AbandonedMutexException) {
-                    ownsNextCheck = true;
+                    acquired = true;
                     return false;
                 } finally {
-                    if (ownsNextCheck) existing.ReleaseMutex();
+                    if (acquired) existing.ReleaseMutex();
                 }
             }
         } catch (WaitHandleCannotBeOpenedException) {
@@ -111,7 +111,7 @@ internal sealed class InstallerForm : Form {
         BackColor = Color.White;
 
         Label title = new Label { Text = "安装完成后，把插件文件夹拖入 Chrome", Font = new Font(Font.FontFamily, 16F, FontStyle.Bold), Location = new Point(24, 22), Size = new Size(712, 42) };
-        Label step0 = new Label { Text = "1  安装 / 修复插件     →     2  开始拖拽安装     →     3  拖到 Chrome 扩展页\n已有插件也可点修复，保留原目录和浏览器中的设置。", Location = new Point(24, 73), Size = new Size(712, 58) };
+        Label steps = new Label { Text = "1  安装 / 修复插件     →     2  开始拖拽安装     →     3  拖到 Chrome 扩展页\n已有插件也可点修复，保留原目录和浏览器中的设置。", Location = new Point(24, 73), Size = new Size(712, 58) };
         status.Location = new Point(24, 139);
         status.Size = new Size(712, 76);
         status.Padding = new Padding(12);
@@ -149,7 +149,7 @@ internal sealed class InstallerForm : Form {
         next.Size = new Size(480, 78);
         next.Text = "点击“开始拖拽安装”，会打开 Chrome 和悬浮拖拽框。\n开启开发者模式，把悬浮框里的插件文件夹拖到扩展页。\n看到插件卡片后刷新鲸投网页。";
         Label footer = new Label { Text = "加载成功后刷新鲸投网页。拖拽框只提供已校验的插件目录；复制目录仅作为备用安装方式。", Location = new Point(24, 494), Size = new Size(712, 36), ForeColor = Color.FromArgb(74, 86, 108) };
-        Controls.AddRange(new Control[] { title, step0, status, directoryLabel, location, autostart, install, copy, folder, dragInstall, next, footer });
+        Controls.AddRange(new Control[] { title, steps, status, directoryLabel, location, autostart, install, copy, folder, dragInstall, next, footer });
         RefreshDirectoryState();
     }
 
