@@ -108,10 +108,7 @@ public sealed class UpdateEngine {
     private void ValidateReferences(Dictionary<string, object> manifest, IDictionary<string, object> files) {
         foreach (string required in RequiredFiles) if (!files.ContainsKey(required)) throw new InvalidDataException("插件文件缺失：" + required);
         object raw;
-        if (manifest.TryGetValue("background", out raw)) {
-            Dictionary<string, object> background = (Dictionary<string, object>)raw;
-            RequireReference(Text(background, "service_worker"), files);
-        }
+        if (manifest.TryGetValue("background", out raw)) RequireReference(Text((Dictionary<string, object>)raw, "service_worker"), files);
         if (manifest.TryGetValue("content_scripts", out raw)) foreach (Dictionary<string, object> entry in (IEnumerable)raw) {
             foreach (string field in new[] {"js", "css"}) if (entry.TryGetValue(field, out raw)) foreach (object item in (IEnumerable)raw) RequireReference(item, files);
         }

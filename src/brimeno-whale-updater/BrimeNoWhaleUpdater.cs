@@ -235,7 +235,7 @@ internal sealed class InstallerForm : Form {
         bool targetWasReady = false;
         try {
             ShowStatus("正在下载并校验插件文件…\n校验完成后才会启用目录复制。", false);
-            UpdateResult result = await Task.Run(new Func<UpdateResult>(RunInstallCheck));
+            UpdateResult result = await Task.Run(RunInstallCheck);
             installing = false;
             targetWasReady = RefreshDirectoryState();
             if (!targetWasReady) throw new InvalidDataException("安装后完整性校验未通过，请再次修复");
@@ -327,7 +327,7 @@ internal static class DragInstallPayload {
         string path = new UpdateEngine(root, null, null).LoadableDirectory();
         DataObject data = new DataObject();
         data.SetData(DataFormats.FileDrop, true, new string[] { path });
-        data.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes(1)));
+        data.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes((int)DragDropEffects.Copy)));
         return data;
     }
 
